@@ -185,7 +185,7 @@ internal sealed class GdiTemplateRenderer : ITemplateRenderer
                         g.DrawRectangle(pen, cell.X, cell.Y, cell.Width, cell.Height);
                         var text = row is null ? column.Header : Fill(column.Value, k => Find(row, k) ?? lookup(k));
                         cell.Inflate(-0.5f, 0);
-                        DrawText(g, text, cell, e.FontSizePt, r < 0 || e.Bold);
+                        DrawText(g, text, cell, e.FontSizePt, r < 0 || e.Bold, StringAlignment.Center);
                         x += (float)column.WidthMm;
                     }
                 }
@@ -202,7 +202,8 @@ internal sealed class GdiTemplateRenderer : ITemplateRenderer
         }
     }
 
-    private static void DrawText(Graphics g, string text, RectangleF box, double sizePt, bool bold)
+    private static void DrawText(Graphics g, string text, RectangleF box, double sizePt, bool bold,
+        StringAlignment vertical = StringAlignment.Near)
     {
         if (text.Length == 0)
             return;
@@ -210,7 +211,8 @@ internal sealed class GdiTemplateRenderer : ITemplateRenderer
         using var font = new Font(FontFamily.GenericSansSerif, (float)((sizePt > 0 ? sizePt : 9) * 25.4 / 72),
             bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.World);
         // DrawString wraps inside the box, keeps the value's own line breaks and clips the rest.
-        g.DrawString(text.Replace("\r\n", "\n"), font, Brushes.Black, box);
+        using var format = new StringFormat { LineAlignment = vertical };
+        g.DrawString(text.Replace("\r\n", "\n"), font, Brushes.Black, box, format);
     }
 
     private static void DrawCode(Graphics g, string value, BarcodeFormat format, RectangleF box, float dotsPerMm)
