@@ -259,9 +259,9 @@ internal sealed class GdiTemplateRenderer : ITemplateRenderer
         Placeholder.Replace(value ?? "", m => lookup(m.Groups[1].Value.Trim()) ?? "");
 
     // Request data deserialized by System.Text.Json compares keys case-sensitively; keys here are not.
-    private static T? Find<T>(Dictionary<string, T>? map, string key) where T : class
+    private static T? Find<T>(Dictionary<string, T>? map, string? key) where T : class
     {
-        if (map is null)
+        if (map is null || key is null)
             return null;
         if (map.TryGetValue(key, out var hit))
             return hit;
