@@ -1,7 +1,6 @@
 using System.Diagnostics;
-using System.Drawing;
-using System.Drawing.Imaging;
 using PrintComponent.Abstractions.Services;
+using PrintComponent.Abstractions.Templates;
 using PrintComponent.Modules.Printing;
 using PrintComponent.Update;
 
@@ -24,6 +23,7 @@ public sealed class PrintingTests : IAsyncLifetime
     private ModuleLoader _loader = null!;
     private IPrinterService _printers = null!;
     private IPrintOptimizer _optimizer = null!;
+    private RenderedTemplate _label = null!;
 
     // Joined as App.OnStartup joins them.
     public async Task InitializeAsync()
@@ -36,6 +36,15 @@ public sealed class PrintingTests : IAsyncLifetime
         await _loader.LoadAndStartAsync(new[] { typeof(PrintingModule) });
         _printers = services.GetRequired<IPrinterService>();
         _optimizer = services.GetRequired<IPrintOptimizer>();
+        // A 50 x 30 mm label with a barcode, rendered as the print API renders its templates.
+        _label = services.GetRequired<ITemplateRenderer>().Render(new TemplateRenderRequest
+        {
+            Template = new TemplateDefinition
+            {
+                WidthMm = 50, HeightMm = 30,
+                Elements = { new TemplateElementDefinition { Type = "barcode", XMm = 2, YMm = 2, WidthMm = 44, HeightMm = 20, Value = "1234567890" } }
+            }
+        });
     }
 
     public async Task DisposeAsync()
@@ -107,21 +116,8 @@ public sealed class PrintingTests : IAsyncLifetime
     private PrintTaskDto Enqueue(string document, string key) => _optimizer.EnqueuePrint(new PrintTaskRequestDto
     {
         TaskType = "网页API", TaskName = document, PrinterName = Printer, DocumentName = document,
-        RasterPng = Png(), RasterWidthMm = 50, RasterHeightMm = 30, IdempotencyKey = key
+        RasterPng = _label.PngBytes, RasterWidthMm = _label.WidthMm, RasterHeightMm = _label.HeightMm, IdempotencyKey = key
     });
-
-    private static byte[] Png()
-    {
-        using var bmp = new Bitmap(400, 240);
-        using (var g = Graphics.FromImage(bmp))
-        {
-            g.Clear(Color.White);
-            g.FillRectangle(Brushes.Black, 20, 20, 200, 100);
-        }
-        using var ms = new MemoryStream();
-        bmp.Save(ms, ImageFormat.Png);
-        return ms.ToArray();
-    }
 
     /// <summary>Waits for the task to be spooled and for a new PDF whose tool output shows the expected text.</summary>
     private async Task<PrintTaskDto> PrintedPdfAsync(Func<PrintTaskDto> enqueue, string tool, string expected)
