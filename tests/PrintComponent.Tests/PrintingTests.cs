@@ -127,14 +127,14 @@ public sealed class PrintingTests : IAsyncLifetime
         var done = await WaitAsync(task.TaskId, s => s is "spooled" or "succeeded" or "failed");
         Assert.True(done.StatusCode is "spooled" or "succeeded", done.ErrorMessage);
         Assert.Equal(1, done.Attempts);
-        var output = "";
-        for (var i = 0; i < 300 && !output.Contains(expected); i++)
+        // Any new page counts: the printer may also take other jobs meanwhile.
+        var found = false;
+        for (var i = 0; i < 300 && !found; i++)
         {
             await Task.Delay(100);
-            var pdf = Directory.Exists(PdfDir) ? Directory.GetFiles(PdfDir, "*.pdf").Except(before).FirstOrDefault() : null;
-            output = pdf == null ? "" : Run(tool, pdf);
+            found = Directory.Exists(PdfDir) && Directory.GetFiles(PdfDir, "*.pdf").Except(before).Any(pdf => Run(tool, pdf).Contains(expected));
         }
-        Assert.Contains(expected, output);
+        Assert.True(found, $"no page with '{expected}' in {PdfDir}");
         return task;
     }
 
