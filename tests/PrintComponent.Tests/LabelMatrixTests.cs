@@ -3,6 +3,7 @@ using System.Text.Json;
 using PrintComponent.Abstractions.Services;
 using PrintComponent.Abstractions.Templates;
 using PrintComponent.Modules.LabelMatrix;
+using PrintComponent.Modules.Printing;
 using PrintComponent.Update;
 
 namespace PrintComponent.Tests;
@@ -10,16 +11,19 @@ namespace PrintComponent.Tests;
 public class LabelMatrixTests
 {
     // Joined as App.OnStartup joins it.
-    private static async Task<ILabelMatrixModuleService> StartAsync(string appData)
+    private static async Task<ModuleServiceRegistry> StartModulesAsync(string appData)
     {
         var modulesDir = Path.Combine(appData, "modules");
         var identity = new MachineIdentity(appData);
         var registry = new LocalModuleRegistry(appData, modulesDir, "1.6.34", identity.MachineId);
         var services = new ModuleServiceRegistry();
         var ctx = new ModuleAwareContext(appData, modulesDir, identity.MachineId, services, msg => { });
-        await new ModuleLoader(registry, ctx).LoadAndStartAsync(new[] { typeof(LabelMatrixModule) });
-        return services.GetRequired<ILabelMatrixModuleService>();
+        await new ModuleLoader(registry, ctx).LoadAndStartAsync(new[] { typeof(PrintingModule), typeof(LabelMatrixModule) });
+        return services;
     }
+
+    private static async Task<ILabelMatrixModuleService> StartAsync(string appData) =>
+        (await StartModulesAsync(appData)).GetRequired<ILabelMatrixModuleService>();
 
     // A header naming the maker, then fields as UTF-16 and ASCII strings between binary bytes.
     private static byte[] Qdf(string header)
@@ -65,7 +69,8 @@ public class LabelMatrixTests
         using var dir = new TempDir();
         File.WriteAllBytes(dir.Sub("古法标签.qdf"), Qdf("StrandWare QDF 7"));
         File.WriteAllBytes(dir.Sub("other.qdf"), Qdf("Another Maker"));
-        var lm = await StartAsync(dir.Path);
+        var services = await StartModulesAsync(dir.Path);
+        var lm = services.GetRequired<ILabelMatrixModuleService>();
 
         Assert.False(lm.ProbeQdf(dir.Sub("other.qdf")).Ok);
         var probe = lm.ProbeQdf(dir.Sub("古法标签.qdf"));
@@ -83,6 +88,11 @@ public class LabelMatrixTests
         Assert.Equal(probe.Fields, template.Fields!.Select(f => f.Key));
         Assert.Equal(probe.Fields, template.SampleData!.Keys);
         Assert.All(template.Elements, e => Assert.True(e.Type == "text" && e.XMm + e.WidthMm <= 70 && e.YMm + e.HeightMm <= 50));
+
+        var renderer = services.GetRequired<ITemplateRenderer>();
+        Assert.True(renderer.Validate(template, template.SampleData, null).IsValid);
+        var png = renderer.Render(new TemplateRenderRequest { Template = template, Data = template.SampleData, Dpi = 203 });
+        Assert.Equal((559, 400), (png.PixelWidth, png.PixelHeight));
     }
 
     [Fact]
