@@ -43,6 +43,7 @@ public partial class App : Application
         AppDataDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "PrintComponent");
+        AppPaths.Root = AppDataDir;
         ModulesDir = Path.Combine(AppDataDir, "modules");
         Directory.CreateDirectory(AppDataDir);
         Directory.CreateDirectory(ModulesDir);

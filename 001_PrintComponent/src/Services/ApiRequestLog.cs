@@ -35,7 +35,7 @@ public sealed class ApiRequestLog
     public ApiRequestLog(string? filePath = null)
     {
         _path = string.IsNullOrWhiteSpace(filePath)
-            ? Path.Combine(App.AppDataDir, "api-requests.json")
+            ? Path.Combine(AppPaths.Root, "api-requests.json")
             : Path.GetFullPath(filePath);
         Load();
     }
@@ -118,7 +118,7 @@ public sealed class ApiRequestLog
             // log file intact.
             var tmp = _path + ".tmp";
             File.WriteAllText(tmp, json);
-            File.Copy(tmp, _path, overwriteExisting: true);
+            File.Copy(tmp, _path, overwrite: true);
             File.Delete(tmp);
         }
         catch

@@ -3,7 +3,7 @@ namespace PrintComponent.Services;
 /// <summary>可写目录（log / preview / cache / 模板资源）。</summary>
 public static class AppPaths
 {
-    public static string Root => App.AppDataDir;
+    public static string Root { get; set; } = "";
     public static string Logs => Path.Combine(Root, "logs");
     public static string Preview => Path.Combine(Root, "preview");
     public static string Cache => Path.Combine(Root, "cache");

@@ -40,7 +40,7 @@ public sealed class ErpPullService : IDisposable
     {
         _store = store;
         _api = api;
-        _dedupPath = Path.Combine(appDataDir ?? App.AppDataDir, "erp-dedup.json");
+        _dedupPath = Path.Combine(appDataDir ?? AppPaths.Root, "erp-dedup.json");
         // The 8-second timeout bounds how long one stalled source delays the others in the
         // sequential loop.
         _http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
@@ -388,7 +388,7 @@ public sealed class ErpPullService : IDisposable
             : "ERP-" + info.CustomerName;
         var (ok, message, jobId) = _api.TryPrintData(
             channel, data, reason,
-            source: "erp-pull", externalTaskId: null);
+            action: "erp-pull");
         ev.JobId = jobId;
         // When the printer API returns a job id, the label is only recorded as printed after
         // ResolvePendingJobs sees the job spooled or succeeded. Without a job id there is no
