@@ -1949,11 +1949,15 @@ public sealed class LocalPrintApiServer : IDisposable
 
     private static bool IsOriginAllowed(ApiConfigModel cfg, string origin)
     {
-        // A request without an Origin is allowed. Otherwise AllowCorsAll or an enabled site with a
-        // matching origin is required.
+        // A request without an Origin is allowed. Otherwise AllowCorsAll, this server's own origin
+        // or an enabled site with a matching origin is required.
         if (string.IsNullOrWhiteSpace(origin))
             return true;
         if (cfg.AllowCorsAll)
+            return true;
+        // The /designer page is served from this listener, and browsers send its origin with its
+        // POST and PUT requests.
+        if (ApiConfigStore.IsSameOrigin(origin, $"http://127.0.0.1:{cfg.Port}") || ApiConfigStore.IsSameOrigin(origin, $"http://localhost:{cfg.Port}"))
             return true;
         return cfg.Sites.Any(s => s.Enabled
                                   && !string.IsNullOrWhiteSpace(s.Origin)
