@@ -207,7 +207,7 @@ public class AddPrinterWindow : Window
         // model is never listed twice.
         if (!_modelBox.Items.Cast<object>().Any(x => string.Equals(x?.ToString(), model, StringComparison.OrdinalIgnoreCase)))
         {
-            _modelBox.Items.Insert(0, model);
+            _modelBox.ItemsSource = _modelBox.Items.Cast<string>().Prepend(model).ToList();
         }
 
         _modelBox.Text = model;
@@ -341,7 +341,7 @@ public class AddPrinterWindow : Window
         return d.Name + matched + port + usb;
     }
 
-    private static TextBox AddTextRow(Grid form, int row, string label, string text)
+    internal static TextBox AddTextRow(Grid form, int row, string label, string text)
     {
         var tb = new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 6, 8, 6) };
         var box = new TextBox { Text = text, Height = 30, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 6, 0, 6) };
@@ -357,7 +357,7 @@ public class AddPrinterWindow : Window
     /// <summary>
     /// Items are copied into a new list used as ItemsSource.
     /// </summary>
-    private static ComboBox AddComboRow(Grid form, int row, string label, IEnumerable<string> items, bool editable)
+    internal static ComboBox AddComboRow(Grid form, int row, string label, IEnumerable<string> items, bool editable)
     {
         var tb = new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 6, 8, 6) };
         var combo = new ComboBox
