@@ -32,7 +32,7 @@ public class AddPrinterWindow : Window
     /// Stored in the profile exactly as written, so these strings must match what the print side
     /// expects.
     /// </summary>
-    private static readonly string[] Directions =
+    internal static readonly string[] Directions =
     {
         "BROAD_SIDE_FIRST", "NARROW_SIDE_FIRST", "LEFT_FIRST", "RIGHT_FIRST"
     };
