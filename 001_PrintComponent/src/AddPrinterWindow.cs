@@ -32,7 +32,7 @@ public class AddPrinterWindow : Window
     /// Stored in the profile exactly as written, so these strings must match what the print side
     /// expects.
     /// </summary>
-    private static readonly string[] Directions =
+    internal static readonly string[] Directions =
     {
         "BROAD_SIDE_FIRST", "NARROW_SIDE_FIRST", "LEFT_FIRST", "RIGHT_FIRST"
     };
@@ -207,7 +207,7 @@ public class AddPrinterWindow : Window
         // model is never listed twice.
         if (!_modelBox.Items.Cast<object>().Any(x => string.Equals(x?.ToString(), model, StringComparison.OrdinalIgnoreCase)))
         {
-            _modelBox.Items.Insert(0, model);
+            _modelBox.ItemsSource = _modelBox.Items.Cast<string>().Prepend(model).ToList();
         }
 
         _modelBox.Text = model;
