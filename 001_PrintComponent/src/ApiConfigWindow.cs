@@ -68,7 +68,7 @@ public class ApiConfigWindow : Window
         _printerNames = printers.GetInstalledPrinters().Select(p => p.Name).ToList();
         Title = "API配置";
         Width = 960;
-        Height = 680;
+        Height = 720;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         FontFamily = new FontFamily("Microsoft YaHei UI");
         Background = Brushes.White;
@@ -90,12 +90,17 @@ public class ApiConfigWindow : Window
         Content = root;
 
         // ── 服务：监听开关、端口、Token、安全开关，下方为打印通道 ──
-        var svc = NewForm(5);
-        _enabled = AddCheckRow(svc, 0, "启用本地打印 API");
-        _port = AddPrinterWindow.AddTextRow(svc, 1, "端口", "");
-        _token = AddPrinterWindow.AddTextRow(svc, 2, "Token", "");
-        _cors = AddCheckRow(svc, 3, "允许任意网页跨域调用（否则只允许已启用站点的来源）");
-        _overrides = AddCheckRow(svc, 4, "允许请求体覆盖打印机与模版");
+        var svc = NewForm(3);
+        _port = AddPrinterWindow.AddTextRow(svc, 0, "端口", "");
+        _token = AddPrinterWindow.AddTextRow(svc, 1, "Token", "");
+        // The three switches share one row to leave room for the channels below.
+        _enabled = new CheckBox { Content = "启用本地打印 API" };
+        _cors = new CheckBox { Content = "允许任意网页跨域（否则只允许已启用站点）", Margin = new Thickness(16, 0, 0, 0) };
+        _overrides = new CheckBox { Content = "允许请求覆盖打印机/模版", Margin = new Thickness(16, 0, 0, 0) };
+        var switches = Bar(_enabled, _cors, _overrides);
+        Grid.SetRow(switches, 2);
+        Grid.SetColumn(switches, 1);
+        svc.Children.Add(switches);
         _apiState = new TextBlock { Foreground = Muted, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
         var svcPanel = Stack(svc, Bar(Btn("保存并重启", SaveService, true), _apiState));
 
