@@ -1,9 +1,11 @@
 using System.Text;
 using System.Text.Json;
+using PrintComponent.Abstractions.Services;
 
 namespace PrintComponent.Tests;
 
 /// <summary>The local print API over HTTP, with the back end joined as App.OnStartup joins it.</summary>
+[Collection("cups")]
 public sealed class LocalApiTests : IClassFixture<LocalApiTests.Server>
 {
     private const string Printer = "Godex-G500";
@@ -69,13 +71,15 @@ public sealed class LocalApiTests : IClassFixture<LocalApiTests.Server>
         }
     }
 
-    private static object Label(string text, double widthMm = 40) => new
+    private static bool Printed(JsonElement job) => Str(job.GetProperty("job"), "statusCode") is "spooled" or "succeeded";
+
+    private static object Label(double widthMm) => new
     {
         widthMm,
         heightMm = 20,
         fields = new[] { new { key = "name", label = "名称", type = "text", required = true } },
         sampleData = new { name = "样品" },
-        elements = new[] { new { type = "text", xMm = 1, yMm = 1, widthMm = 30, heightMm = 6, value = text, fontSizePt = 10 } }
+        elements = new[] { new { type = "text", xMm = 1, yMm = 1, widthMm = 30, heightMm = 6, value = "{{name}}", fontSizePt = 10 } }
     };
 
     private static void AssertPng(string base64) =>
@@ -154,9 +158,9 @@ public sealed class LocalApiTests : IClassFixture<LocalApiTests.Server>
     [Fact]
     public async Task TemplatesAreRevisedRolledBackValidatedAndPreviewed()
     {
-        var (created, c, _) = await Call("PUT", "/api/templates/Shelf-Label", new { name = "货架标签", template = Label("{{name}}") });
+        var (created, c, _) = await Call("PUT", "/api/templates/Shelf-Label", new { name = "货架标签", template = Label(40) });
         Assert.Equal((201, 1), (created, c.GetProperty("revision").GetInt32()));
-        var (revised, r, _) = await Call("PUT", "/api/templates/shelf-label", new { template = Label("{{name}}", 50) });
+        var (revised, r, _) = await Call("PUT", "/api/templates/shelf-label", new { template = Label(50) });
         Assert.Equal((200, 2), (revised, r.GetProperty("revision").GetInt32()));
         var (_, got, _) = await Call("GET", "/api/templates/shelf-label");
         Assert.Equal(1, got.GetProperty("template").GetProperty("revisions")[0].GetProperty("revision").GetInt32());
@@ -165,7 +169,7 @@ public sealed class LocalApiTests : IClassFixture<LocalApiTests.Server>
         Assert.Contains("\"widthMm\": 40", _s.B.ApiConfig.GetTemplate("shelf-label")!.Content);
 
         Assert.Equal(422, (await Call("POST", "/api/templates/validate", new { template = new { widthMm = 0, heightMm = 0, elements = new[] { new { type = "circle" } } } })).Code);
-        var (pv, preview, _) = await Call("POST", "/api/templates/preview", new { template = Label("{{name}}") });
+        var (pv, preview, _) = await Call("POST", "/api/templates/preview", new { template = Label(40) });
         Assert.Equal(200, pv);
         AssertPng(Str(preview, "png_base64"));
     }
@@ -180,14 +184,24 @@ public sealed class LocalApiTests : IClassFixture<LocalApiTests.Server>
     [Fact]
     public async Task JsonLabelPrintReachesThePrinter()
     {
-        await Bind("printer3", "label-json-demo");
-        var marker = "api-json-" + Guid.NewGuid().ToString("N")[..8];
-        var job = await WaitJob(await Print("printer3", marker));
-        Assert.Contains(Str(job.GetProperty("job"), "statusCode"), new[] { "spooled", "succeeded" });
+        // The 60 x 40 mm label gives a page size that no other test here prints.
+        await Bind("printer3", "erp-label-json");
         var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
-        for (var i = 0; i < 120 && !Directory.GetFiles(dir, $"*{marker}*.pdf").Any(); i++)
-            await Task.Delay(250);
-        Assert.NotEmpty(Directory.GetFiles(dir, $"*{marker}*.pdf"));
+        var before = Directory.GetFiles(dir);
+        Assert.True(Printed(await WaitJob(await Print("printer3", "api-json"))));
+        var sizes = "";
+        for (var i = 0; i < 100 && !sizes.Contains("169 x 113 pts"); i++)
+        {
+            await Task.Delay(100);
+            sizes = string.Join("\n", Directory.GetFiles(dir, "*.pdf").Except(before).Select(PdfInfo));
+        }
+        Assert.Contains("169 x 113 pts", sizes);
+    }
+
+    private static string PdfInfo(string pdf)
+    {
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdfinfo", new[] { pdf }) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        return p.StandardOutput.ReadToEnd();
     }
 
     [Fact]
@@ -208,6 +222,7 @@ public sealed class LocalApiTests : IClassFixture<LocalApiTests.Server>
         await Call("PATCH", "/api/channels/printer4", new { printerName = Printer, bound = false });
         var (unbound, u, _) = await Call("POST", "/api/print/printer4", "{}");
         Assert.Equal((400, "4"), (unbound, Str(u, "code")));
+        // The bind route refuses unknown templates, so a template gone since binding is set up in the store.
         var ch = _s.B.ApiConfig.FindChannel("printer5")!;
         (ch.PrinterName, ch.Bound, ch.TemplateId) = (Printer, true, "removed-template");
         _s.B.ApiConfig.UpsertChannel(ch);
@@ -229,16 +244,24 @@ public sealed class LocalApiTests : IClassFixture<LocalApiTests.Server>
     public async Task JobsAreListedCancelledAndReprinted()
     {
         await Bind("printer3", "label-json-demo");
-        var id = await Print("printer3", "api-jobs");
+        // Tasks whose raster cannot be read fail only after their retries, holding the printer's
+        // serial lane meanwhile, so the job printed next still waits when it is cancelled.
+        var optimizer = _s.B.Services.GetRequired<IPrintOptimizer>();
+        for (var i = 0; i < 2; i++)
+            optimizer.EnqueuePrint(new PrintTaskRequestDto { PrinterName = Printer, RasterPng = new byte[] { 0 }, RasterWidthMm = 1, RasterHeightMm = 1 });
+        var waiting = await Print("printer3", "api-jobs");
+        Assert.Equal(200, (await Call("POST", $"/api/jobs/{waiting}/cancel", "")).Code);
+        Assert.Equal(409, (await Call("POST", $"/api/jobs/{waiting}/cancel", "")).Code);
         var (_, jobs, _) = await Call("GET", "/api/jobs");
-        Assert.Contains(jobs.GetProperty("jobs").EnumerateArray(), j => Str(j, "jobId") == id);
-        var done = await WaitJob(id);
-        Assert.NotEqual(0, done.GetProperty("events").GetArrayLength());
-        Assert.Equal(409, (await Call("POST", $"/api/jobs/{id}/cancel", "")).Code);
-        var (re, reprint, _) = await Call("POST", $"/api/jobs/{id}/reprint", "");
+        Assert.Contains(jobs.GetProperty("jobs").EnumerateArray(), j => Str(j, "jobId") == waiting && Str(j, "statusCode") == "cancelled");
+
+        var first = await Print("printer3", "api-jobs");
+        var done = await WaitJob(first);
+        Assert.Contains(done.GetProperty("events").EnumerateArray(), e => Str(e, "StatusCode") == "printing");
+        var (re, reprint, _) = await Call("POST", $"/api/jobs/{first}/reprint", "");
         Assert.Equal(202, re);
-        Assert.NotEqual(id, Str(reprint, "job_id"));
-        await WaitJob(Str(reprint, "job_id"));
+        Assert.NotEqual(first, Str(reprint, "job_id"));
+        Assert.True(Printed(await WaitJob(Str(reprint, "job_id"))));
     }
 
     [Fact]
