@@ -55,7 +55,7 @@ public sealed class LocalApiTests : IClassFixture<LocalApiTests.Server>
 
     private async Task<string> Print(string channel, string title, string? key = null)
     {
-        var (code, json, _) = await Call("POST", "/api/print/" + channel, new { title, data = new { title, orderNo = "SO-1", barcode = "123456", qr = "q" } }, idempotencyKey: key);
+        var (code, json, _) = await Call("POST", "/api/print/" + channel, new { title, data = new { title, name = title, orderNo = "SO-1", barcode = "123456", qr = "q" } }, idempotencyKey: key);
         Assert.Equal(202, code);
         return Str(json, "jobId");
     }
@@ -184,18 +184,19 @@ public sealed class LocalApiTests : IClassFixture<LocalApiTests.Server>
     [Fact]
     public async Task JsonLabelPrintReachesThePrinter()
     {
-        // The 60 x 40 mm label gives a page size that no other test here prints.
-        await Bind("printer3", "erp-label-json");
+        // A 57 x 20 mm label gives a page size that no other test prints.
+        await Call("PUT", "/api/templates/label-57", new { template = Label(57) });
+        await Bind("printer3", "label-57");
         var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
         var before = Directory.GetFiles(dir);
         Assert.True(Printed(await WaitJob(await Print("printer3", "api-json"))));
         var sizes = "";
-        for (var i = 0; i < 100 && !sizes.Contains("169 x 113 pts"); i++)
+        for (var i = 0; i < 100 && !sizes.Contains("161 x 56 pts"); i++)
         {
             await Task.Delay(100);
             sizes = string.Join("\n", Directory.GetFiles(dir, "*.pdf").Except(before).Select(PdfInfo));
         }
-        Assert.Contains("169 x 113 pts", sizes);
+        Assert.Contains("161 x 56 pts", sizes);
     }
 
     private static string PdfInfo(string pdf)
