@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 
 namespace PrintComponent.Tests;
 
+[Collection("cups")]
 public class DesignerTests
 {
     [Fact]

@@ -5,6 +5,7 @@ using PrintComponent.Services;
 
 namespace PrintComponent.Tests;
 
+[Collection("cups")]
 public class ErpPullTests
 {
     private static async Task<bool> WaitUntil(Func<bool> done, int seconds = 60)

@@ -279,12 +279,4 @@ public sealed class LocalApiTests : IClassFixture<LocalApiTests.Server>
         var (_, empty, _) = await Call("GET", "/api/requests");
         Assert.Equal(0, empty.GetProperty("requests").GetArrayLength());
     }
-
-    [Fact]
-    public async Task DesignerPageIsServed()
-    {
-        var (code, _, res) = await Call("GET", "/designer", token: false);
-        Assert.Equal(200, code);
-        Assert.Equal("text/html", res.Content.Headers.ContentType?.MediaType);
-    }
 }

@@ -70,7 +70,9 @@ public sealed class PrintingTests : IAsyncLifetime
     [Fact]
     public async Task RasterAndTextTasksComeOutAsPdfPages()
     {
-        var tag = Guid.NewGuid().ToString("n")[..8];
+        // Digits only: the PDF font sets letter pairs such as "ff" as ligatures, which pdftotext
+        // does not read back as two letters.
+        var tag = Random.Shared.Next(10_000_000, 100_000_000).ToString();
         // The 50 x 30 mm label comes out on a page of its own size (141.7 x 85 pt).
         var raster = await PrintedPdfAsync(() => Enqueue($"raster-{tag}", key: ""), "pdfinfo", LabelPage);
         // An A4/Letter driver paper is reported, not refused.
