@@ -17,7 +17,6 @@ namespace PrintComponent;
 /// </summary>
 public class ApiConfigWindow : Window
 {
-    private static readonly Brush Accent = new SolidColorBrush(Color.FromRgb(22, 119, 255));
     private static readonly Brush Muted = new SolidColorBrush(Color.FromRgb(134, 144, 156));
     private const string MissingAid = "拉取地址缺少 aid（须为 …/PrintLabel/index?aid=账户ID）";
 
@@ -66,28 +65,12 @@ public class ApiConfigWindow : Window
         _store = store;
         _api = api;
         _printerNames = printers.GetInstalledPrinters().Select(p => p.Name).ToList();
-        Title = "API配置";
-        Width = 960;
-        Height = 720;
-        WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        FontFamily = new FontFamily("Microsoft YaHei UI");
-        Background = Brushes.White;
-
-        var root = new DockPanel { Margin = new Thickness(20) };
-        var footer = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 16, 0, 0)
-        };
-        DockPanel.SetDock(footer, Dock.Bottom);
-        var close = new Button { Content = "关闭", Width = 88, Height = 32, IsCancel = true };
+        var (root, footer) = DialogShell.Apply(this, "API配置", 960, 720);
+        var close = DialogShell.CancelButton("关闭");
         close.Click += (_, _) => Close();
         footer.Children.Add(close);
-        root.Children.Add(footer);
         var tabs = new TabControl();
         root.Children.Add(tabs);
-        Content = root;
 
         // ── 服务：监听开关、端口、Token、安全开关，下方为打印通道 ──
         var svc = NewForm(3);
@@ -730,7 +713,7 @@ public class ApiConfigWindow : Window
         var b = new Button { Content = text, MinWidth = 72, Height = 30, Padding = new Thickness(10, 0, 10, 0), Margin = new Thickness(0, 0, 8, 0) };
         if (primary)
         {
-            b.Background = Accent;
+            b.Background = DialogShell.Accent;
             b.Foreground = Brushes.White;
             b.BorderThickness = new Thickness(0);
         }

@@ -18,32 +18,12 @@ public sealed class DiagnosticsWindow : Window
 
     public DiagnosticsWindow()
     {
-        Title = "故障排查";
-        Width = 720;
-        Height = 560;
-        WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        FontFamily = new FontFamily("Microsoft YaHei UI");
-        Background = Brushes.White;
-
-        var root = new DockPanel { Margin = new Thickness(20) };
-        var footer = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 16, 0, 0)
-        };
-        DockPanel.SetDock(footer, Dock.Bottom);
-        footer.Children.Add(MakeButton("打开 API配置", OpenApiConfig));
-        footer.Children.Add(MakeButton("同步纸张", SyncPaper));
-        footer.Children.Add(MakeButton("刷新", Collect));
-        var repair = MakeButton("一键修复", Repair);
-        repair.Background = new SolidColorBrush(Color.FromRgb(22, 119, 255));
-        repair.Foreground = Brushes.White;
-        repair.BorderThickness = new Thickness(0);
-        footer.Children.Add(repair);
-        var close = new Button { Content = "关闭", Width = 88, Height = 32, IsCancel = true };
-        footer.Children.Add(close);
-        root.Children.Add(footer);
+        var (root, footer) = DialogShell.Apply(this, "故障排查", 720, 560);
+        footer.Children.Add(DialogShell.FooterButton("打开 API配置", OpenApiConfig));
+        footer.Children.Add(DialogShell.FooterButton("同步纸张", SyncPaper));
+        footer.Children.Add(DialogShell.FooterButton("刷新", Collect));
+        footer.Children.Add(DialogShell.FooterButton("一键修复", Repair, primary: true));
+        footer.Children.Add(DialogShell.CancelButton("关闭"));
 
         _text = new TextBox
         {
@@ -55,15 +35,7 @@ public sealed class DiagnosticsWindow : Window
             Padding = new Thickness(8)
         };
         root.Children.Add(_text);
-        Content = root;
         Collect();
-    }
-
-    private static Button MakeButton(string text, Action click)
-    {
-        var b = new Button { Content = text, MinWidth = 88, Height = 32, Padding = new Thickness(10, 0, 10, 0), Margin = new Thickness(0, 0, 8, 0) };
-        b.Click += (_, _) => click();
-        return b;
     }
 
     private void Collect()

@@ -23,41 +23,14 @@ public sealed class OptionsWindow : Window
     public OptionsWindow()
     {
         Options = _store.Load();
-        Title = "选项";
-        Width = 520;
-        Height = 400;
-        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        var (root, footer) = DialogShell.Apply(this, "选项", 520, 400);
         ResizeMode = ResizeMode.NoResize;
-        FontFamily = new FontFamily("Microsoft YaHei UI");
-        Background = Brushes.White;
-
-        var root = new DockPanel { Margin = new Thickness(20) };
-        var footer = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 16, 0, 0)
-        };
-        DockPanel.SetDock(footer, Dock.Bottom);
-
         var testBtn = new Button { Content = "测试连接", Width = 88, Height = 32, Margin = new Thickness(0, 0, 8, 0) };
-        var ok = new Button
-        {
-            Content = "确定",
-            Width = 88,
-            Height = 32,
-            Margin = new Thickness(0, 0, 8, 0),
-            IsDefault = true,
-            Background = new SolidColorBrush(Color.FromRgb(22, 119, 255)),
-            Foreground = Brushes.White,
-            BorderThickness = new Thickness(0)
-        };
-        ok.Click += (_, _) => OnOk();
-        var cancel = new Button { Content = "取消", Width = 88, Height = 32, IsCancel = true };
+        var ok = DialogShell.FooterButton("确定", OnOk, primary: true);
+        ok.IsDefault = true;
         footer.Children.Add(testBtn);
         footer.Children.Add(ok);
-        footer.Children.Add(cancel);
-        root.Children.Add(footer);
+        footer.Children.Add(DialogShell.CancelButton("取消"));
 
         var form = new Grid();
         for (var i = 0; i < 7; i++)
@@ -84,7 +57,6 @@ public sealed class OptionsWindow : Window
         Grid.SetColumnSpan(_hint, 2);
         form.Children.Add(_hint);
         root.Children.Add(form);
-        Content = root;
         testBtn.Click += async (_, _) =>
         {
             _hint.Text = "正在连接更新中心…";

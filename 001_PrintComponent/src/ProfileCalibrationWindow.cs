@@ -50,44 +50,14 @@ public sealed class ProfileCalibrationWindow : Window
             _profile.PaperHeightMm = info is { PaperWidthMm: > 0, PaperHeightMm: > 0 } ? info.PaperHeightMm : 30;
         }
 
-        Title = "打印机校准 - " + device;
-        Width = 800;
-        Height = 500;
-        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        var (root, footer) = DialogShell.Apply(this, "打印机校准 - " + device, 800, 500);
         ResizeMode = ResizeMode.NoResize;
-        FontFamily = new FontFamily("Microsoft YaHei UI");
-        Background = Brushes.White;
-
-        var root = new DockPanel { Margin = new Thickness(20) };
-        var footer = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 16, 0, 0)
-        };
-        DockPanel.SetDock(footer, Dock.Bottom);
-        var previewBtn = new Button { Content = "刷新预览", Width = 88, Height = 32, Margin = new Thickness(0, 0, 8, 0) };
-        previewBtn.Click += (_, _) => ShowPreview();
-        var printBtn = new Button { Content = "打印校准页", Width = 100, Height = 32, Margin = new Thickness(0, 0, 8, 0) };
-        printBtn.Click += (_, _) => PrintPattern();
-        var save = new Button
-        {
-            Content = "保存",
-            Width = 88,
-            Height = 32,
-            Margin = new Thickness(0, 0, 8, 0),
-            IsDefault = true,
-            Background = new SolidColorBrush(Color.FromRgb(22, 119, 255)),
-            Foreground = Brushes.White,
-            BorderThickness = new Thickness(0)
-        };
-        save.Click += (_, _) => OnSave();
-        var cancel = new Button { Content = "关闭", Width = 88, Height = 32, IsCancel = true };
-        footer.Children.Add(previewBtn);
-        footer.Children.Add(printBtn);
+        var save = DialogShell.FooterButton("保存", OnSave, primary: true);
+        save.IsDefault = true;
+        footer.Children.Add(DialogShell.FooterButton("刷新预览", ShowPreview));
+        footer.Children.Add(DialogShell.FooterButton("打印校准页", PrintPattern));
         footer.Children.Add(save);
-        footer.Children.Add(cancel);
-        root.Children.Add(footer);
+        footer.Children.Add(DialogShell.CancelButton("关闭"));
 
         var form = new Grid { Width = 330 };
         for (var i = 0; i < 8; i++)
@@ -126,7 +96,6 @@ public sealed class ProfileCalibrationWindow : Window
             Padding = new Thickness(8),
             Child = _preview
         });
-        Content = root;
         ShowPreview();
     }
 
