@@ -1,18 +1,12 @@
 using PrintComponent.Abstractions.Services;
 using PrintComponent.Modules.CustomArea;
-using PrintComponent.Update;
 
 namespace PrintComponent.Tests;
 
 public class CustomAreaTests
 {
-    private static async Task<ICustomAreaModuleService> StartAsync(string appData)
-    {
-        var services = new ModuleServiceRegistry();
-        var ctx = new ModuleAwareContext(appData, Path.Combine(appData, "modules"), "m1", services);
-        await new CustomAreaModule().StartAsync(ctx);
-        return services.GetRequired<ICustomAreaModuleService>();
-    }
+    private static async Task<ICustomAreaModuleService> StartAsync(string appData) =>
+        (await ModuleHost.StartAsync(appData, typeof(CustomAreaModule))).Services.GetRequired<ICustomAreaModuleService>();
 
     [Fact]
     public async Task EditedFieldsSurviveSaveAndRestart_ResetRestoresDefaults()

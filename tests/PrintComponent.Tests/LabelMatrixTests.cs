@@ -11,16 +11,8 @@ namespace PrintComponent.Tests;
 public class LabelMatrixTests
 {
     // Joined as App.OnStartup joins it.
-    private static async Task<ModuleServiceRegistry> StartModulesAsync(string appData)
-    {
-        var modulesDir = Path.Combine(appData, "modules");
-        var identity = new MachineIdentity(appData);
-        var registry = new LocalModuleRegistry(appData, modulesDir, "1.6.34", identity.MachineId);
-        var services = new ModuleServiceRegistry();
-        var ctx = new ModuleAwareContext(appData, modulesDir, identity.MachineId, services, msg => { });
-        await new ModuleLoader(registry, ctx).LoadAndStartAsync(new[] { typeof(PrintingModule), typeof(LabelMatrixModule) });
-        return services;
-    }
+    private static async Task<ModuleServiceRegistry> StartModulesAsync(string appData) =>
+        (await ModuleHost.StartAsync(appData, typeof(PrintingModule), typeof(LabelMatrixModule))).Services;
 
     private static async Task<ILabelMatrixModuleService> StartAsync(string appData) =>
         (await StartModulesAsync(appData)).GetRequired<ILabelMatrixModuleService>();

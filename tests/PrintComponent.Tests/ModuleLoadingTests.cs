@@ -7,53 +7,41 @@ namespace PrintComponent.Tests;
 
 public class ModuleLoadingTests
 {
-    // Joined as App.OnStartup joins them.
-    private static (ModuleLoader Loader, ModuleServiceRegistry Services, LocalModuleRegistry Registry) Start(string appData)
-    {
-        var modulesDir = Path.Combine(appData, "modules");
-        var identity = new MachineIdentity(appData);
-        var registry = new LocalModuleRegistry(appData, modulesDir, "1.6.34", identity.MachineId);
-        registry.EnsureBuiltin("host", "宿主壳", "1.6.34");
-        var services = new ModuleServiceRegistry();
-        var ctx = new ModuleAwareContext(appData, modulesDir, identity.MachineId, services, msg => { });
-        return (new ModuleLoader(registry, ctx), services, registry);
-    }
-
     [Fact]
     public async Task BuiltinModuleRegistersItsServiceAndIsRecordedInState()
     {
         using var dir = new TempDir();
-        var (loader, services, _) = Start(dir.Path);
-        await loader.LoadAndStartAsync(new[] { typeof(CustomAreaModule) });
+        var host = new ModuleHost(dir.Path);
+        await host.Loader.LoadAndStartAsync(new[] { typeof(CustomAreaModule) });
 
-        Assert.NotNull(services.Get<ICustomAreaModuleService>());
+        Assert.NotNull(host.Services.Get<ICustomAreaModuleService>());
         var state = System.Text.Json.JsonSerializer.Deserialize<LocalModuleState>(
             File.ReadAllText(dir.Sub("modules-state.json")))!;
         var rec = Assert.Single(state.Modules, m => m.ModuleId == "customarea");
         Assert.Equal("builtin", rec.InstallPath);
         Assert.Equal("1.3.0", rec.Version);
         Assert.Contains(state.Modules, m => m.ModuleId == "host");
-        await loader.StopAllAsync();
+        await host.Loader.StopAllAsync();
     }
 
     [Fact]
     public async Task InstalledModuleFolderWinsOverTheBuiltinOfTheSameId()
     {
         using var dir = new TempDir();
-        var (loader, services, registry) = Start(dir.Path);
-        var installDir = Path.Combine(registry.ModulesRoot, "customarea", "2.0.0");
+        var host = new ModuleHost(dir.Path);
+        var installDir = Path.Combine(host.Registry.ModulesRoot, "customarea", "2.0.0");
         Directory.CreateDirectory(installDir);
         File.Copy(typeof(CustomAreaModule).Assembly.Location, Path.Combine(installDir, "PrintComponent.Modules.CustomArea.dll"));
-        File.WriteAllText(Path.Combine(registry.ModulesRoot, "customarea", "current.txt"), "2.0.0");
-        registry.MarkInstalled(new ModulePackageInfo { ModuleId = "customarea", DisplayName = "独立自定义区", Version = "2.0.0" }, installDir);
+        File.WriteAllText(Path.Combine(host.Registry.ModulesRoot, "customarea", "current.txt"), "2.0.0");
+        host.Registry.MarkInstalled(new ModulePackageInfo { ModuleId = "customarea", DisplayName = "独立自定义区", Version = "2.0.0" }, installDir);
 
-        await loader.LoadAndStartAsync(new[] { typeof(CustomAreaModule) });
+        await host.Loader.LoadAndStartAsync(new[] { typeof(CustomAreaModule) });
 
-        var module = Assert.Single(loader.Modules);
+        var module = Assert.Single(host.Loader.Modules);
         Assert.NotSame(typeof(CustomAreaModule).Assembly, module.GetType().Assembly);
-        Assert.NotNull(services.Get<ICustomAreaModuleService>());
-        Assert.Equal("2.0.0", registry.State.Modules.Single(m => m.ModuleId == "customarea").Version);
-        await loader.StopAllAsync();
+        Assert.NotNull(host.Services.Get<ICustomAreaModuleService>());
+        Assert.Equal("2.0.0", host.Registry.State.Modules.Single(m => m.ModuleId == "customarea").Version);
+        await host.Loader.StopAllAsync();
     }
 
     [Fact]

@@ -28,12 +28,9 @@ public sealed class PrintingTests : IAsyncLifetime
     // Joined as App.OnStartup joins them.
     public async Task InitializeAsync()
     {
-        var modulesDir = _dir.Sub("modules");
-        var identity = new MachineIdentity(_dir.Path);
-        var registry = new LocalModuleRegistry(_dir.Path, modulesDir, "1.6.34", identity.MachineId);
-        var services = new ModuleServiceRegistry();
-        _loader = new ModuleLoader(registry, new ModuleAwareContext(_dir.Path, modulesDir, identity.MachineId, services, _ => { }));
-        await _loader.LoadAndStartAsync(new[] { typeof(PrintingModule) });
+        var host = await ModuleHost.StartAsync(_dir.Path, typeof(PrintingModule));
+        _loader = host.Loader;
+        var services = host.Services;
         _printers = services.GetRequired<IPrinterService>();
         _optimizer = services.GetRequired<IPrintOptimizer>();
         // A 50 x 30 mm label with a barcode, rendered as the print API renders its templates.

@@ -1,7 +1,6 @@
 using System.Drawing;
 using PrintComponent.Abstractions.Templates;
 using PrintComponent.Modules.Printing;
-using PrintComponent.Update;
 using ZXing;
 
 namespace PrintComponent.Tests;
@@ -10,16 +9,8 @@ public class TemplateRendererTests
 {
     // The printing module is started by the loader as App.OnStartup starts it, and the renderer is
     // taken from the registry.
-    private static async Task<ITemplateRenderer> StartRenderer(string appData)
-    {
-        var modulesDir = Path.Combine(appData, "modules");
-        var identity = new MachineIdentity(appData);
-        var registry = new LocalModuleRegistry(appData, modulesDir, "1.6.34", identity.MachineId);
-        var services = new ModuleServiceRegistry();
-        var ctx = new ModuleAwareContext(appData, modulesDir, identity.MachineId, services, msg => { });
-        await new ModuleLoader(registry, ctx).LoadAndStartAsync(new[] { typeof(PrintingModule) });
-        return services.GetRequired<ITemplateRenderer>();
-    }
+    private static async Task<ITemplateRenderer> StartRenderer(string appData) =>
+        (await ModuleHost.StartAsync(appData, typeof(PrintingModule))).Services.GetRequired<ITemplateRenderer>();
 
     private static TemplateElementDefinition El(string type, double x, double y, double w, double h, string? value = null) =>
         new() { Type = type, XMm = x, YMm = y, WidthMm = w, HeightMm = h, Value = value, FontSizePt = 8, StrokeWidthMm = 0.3 };

@@ -13,15 +13,9 @@ public class UpdateClientTests
     private static async Task<(ModularUpdateClient Client, ModuleLoader Loader, ModuleServiceRegistry Services, LocalModuleRegistry Registry)>
         StartAsync(string appData, string serverUrl, string fleetToken = "")
     {
-        var modulesDir = Path.Combine(appData, "modules");
-        var identity = new MachineIdentity(appData);
-        var registry = new LocalModuleRegistry(appData, modulesDir, "1.6.34", identity.MachineId);
-        registry.EnsureBuiltin("host", "宿主壳", "1.6.34");
-        var services = new ModuleServiceRegistry();
-        var loader = new ModuleLoader(registry, new ModuleAwareContext(appData, modulesDir, identity.MachineId, services, msg => { }));
-        await loader.LoadAndStartAsync(new[] { typeof(CustomAreaModule) });
+        var host = await ModuleHost.StartAsync(appData, typeof(CustomAreaModule));
         var options = new UpdateOptions { UpdateServerUrl = serverUrl, HostVersion = "1.6.34", FleetAdminToken = fleetToken };
-        return (new ModularUpdateClient(options, identity, registry, appData), loader, services, registry);
+        return (new ModularUpdateClient(options, host.Identity, host.Registry, appData), host.Loader, host.Services, host.Registry);
     }
 
     // A module package as the update center serves it: the module assembly at the zip root.
