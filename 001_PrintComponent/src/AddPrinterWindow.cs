@@ -315,18 +315,15 @@ public class AddPrinterWindow : Window
     }
 
     /// <summary>
-    /// Recovers the installed device from a display string built by FormatDeviceItem by cutting at
-    /// the first "  [", which that method only emits before a port name. Returns null when nothing
-    /// is selected or no installed printer has that name (case-insensitive).
+    /// Recovers the installed device from a display string by building FormatDeviceItem's text for
+    /// each device, since a matched model or a " USB" suffix can follow the name even without a
+    /// port. Returns null when nothing is selected or no installed printer gives that text.
     /// </summary>
     private PrinterInfoDto? ResolveSelectedDevice()
     {
         var text = _deviceBox.SelectedItem as string;
         if (string.IsNullOrWhiteSpace(text)) return null;
-        var deviceName = text.Contains("  [", StringComparison.Ordinal)
-            ? text[..text.IndexOf("  [", StringComparison.Ordinal)]
-            : text;
-        return _devices.FirstOrDefault(d => string.Equals(d.Name, deviceName, StringComparison.OrdinalIgnoreCase));
+        return _devices.FirstOrDefault(d => string.Equals(FormatDeviceItem(d), text, StringComparison.Ordinal));
     }
 
     /// <summary>

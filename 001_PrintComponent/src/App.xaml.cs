@@ -102,7 +102,7 @@ public partial class App : Application
             _ = mainWindow.CheckUpdateSilentAsync();
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         try
         {
@@ -113,7 +113,8 @@ public partial class App : Application
             // catch, skipping the later steps; base.OnExit still runs.
             UpdateClient.StopHeartbeat();
             UpdateClient.Dispose();
-            await ModuleLoader.StopAllAsync();
+            // Waited for here, since the process ends once OnExit returns.
+            ModuleLoader.StopAllAsync().GetAwaiter().GetResult();
         }
         catch { }
         finally

@@ -83,11 +83,13 @@ internal sealed class CustomAreaServiceImpl : ICustomAreaModuleService
             // empty after loading.
             Fields = dto.Fields is { Count: > 0 } ? dto.Fields : CreateDefaults();
         }
-        catch
+        catch (System.Text.Json.JsonException)
         {
             // Title and Remark are not reset here, so a partly applied file can leave them changed
-            // while Fields return to defaults.
+            // while Fields return to defaults. The malformed file is kept beside the store, so the
+            // next Save does not lose its fields; read errors propagate instead.
             Fields = CreateDefaults();
+            File.Copy(_storePath, _storePath + ".bad", true);
         }
     }
 

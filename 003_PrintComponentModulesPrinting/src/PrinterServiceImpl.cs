@@ -290,6 +290,7 @@ internal sealed class PrinterServiceImpl : IPrinterService
         // print one copy.
         doc.PrinterSettings.Copies = (short)Math.Clamp(copies, 1, 999);
         doc.DocumentName = string.IsNullOrWhiteSpace(documentName) ? "网页打印" : documentName;
+        var remaining = content ?? "";
         doc.PrintPage += (_, e) =>
         {
             var bounds = e.MarginBounds;
@@ -299,8 +300,12 @@ internal sealed class PrinterServiceImpl : IPrinterService
                 bounds = new Rectangle(8, 8, e.PageBounds.Width - 16, e.PageBounds.Height - 16);
             using var font = new Font("Microsoft YaHei UI", 10f);
             using var brush = new SolidBrush(Color.Black);
-            e.Graphics!.DrawString(content ?? "", font, brush, bounds);
-            e.HasMorePages = false;
+            // Only whole lines that fit are drawn; the rest of the text goes on the next page.
+            using var format = new StringFormat { FormatFlags = StringFormatFlags.LineLimit };
+            e.Graphics!.MeasureString(remaining, font, bounds.Size, format, out var fitted, out int _);
+            e.Graphics!.DrawString(remaining[..fitted], font, brush, bounds, format);
+            remaining = remaining[fitted..];
+            e.HasMorePages = fitted > 0 && remaining.Length > 0;
         };
         doc.Print();
     }
@@ -405,7 +410,7 @@ internal sealed class PrinterServiceImpl : IPrinterService
         try
         {
             using var server = new LocalPrintServer();
-            var queue = server.GetPrintQueue(printerName);
+            using var queue = server.GetPrintQueue(printerName);
             queue.Refresh();
             foreach (PrintSystemJobInfo job in queue.GetPrintJobInfoCollection())
             {
@@ -429,7 +434,7 @@ internal sealed class PrinterServiceImpl : IPrinterService
         try
         {
             using var server = new LocalPrintServer();
-            var queue = server.GetPrintQueue(printerName);
+            using var queue = server.GetPrintQueue(printerName);
             queue.Refresh();
             PrintSystemJobInfo? best = null;
             foreach (PrintSystemJobInfo job in queue.GetPrintJobInfoCollection())
@@ -457,7 +462,7 @@ internal sealed class PrinterServiceImpl : IPrinterService
         try
         {
             using var server = new LocalPrintServer();
-            var queue = server.GetPrintQueue(printerName);
+            using var queue = server.GetPrintQueue(printerName);
             queue.Refresh();
             // The checks run in this order, so a job that is both printing and in error reports
             // printing.

@@ -21,7 +21,7 @@ public sealed class LocalModuleRegistry
         _modulesRoot = modulesDirectory;
         _statePath = Path.Combine(appDataDirectory, "modules-state.json");
         // Loading can fail on a corrupt file; it then starts from an empty state instead of
-        // throwing.
+        // throwing. A file that cannot be read throws, so its records are not overwritten.
         _state = Load(hostVersion, machineId);
     }
 
@@ -128,7 +128,7 @@ public sealed class LocalModuleRegistry
                     return loaded;
                 }
             }
-            catch
+            catch (JsonException)
             {
             }
         }

@@ -58,7 +58,7 @@ public sealed class ModularUpdateClient : IDisposable
             try {
               $p = $_.Path
               if ([string]::IsNullOrWhiteSpace($p)) { return $false }
-              return $p.StartsWith($InstallDir, [System.StringComparison]::OrdinalIgnoreCase)
+              return $p.StartsWith($InstallDir.TrimEnd('\') + '\', [System.StringComparison]::OrdinalIgnoreCase)
             } catch { return $false }
           } | ForEach-Object {
             Write-Log ("结束残留进程 PID={0} Name={1}" -f $_.Id, $_.ProcessName)
@@ -365,7 +365,7 @@ public sealed class ModularUpdateClient : IDisposable
         var exePath = Environment.ProcessPath
             ?? throw new InvalidOperationException("无法获取当前程序路径。");
         // The trailing separator is trimmed so the argument cannot end in a backslash before the
-        // closing quote, and so the script's prefix match on process paths behaves consistently.
+        // closing quote; the script adds it back for its prefix match on process paths.
         var installDir = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         var exeName = Path.GetFileName(exePath);
 

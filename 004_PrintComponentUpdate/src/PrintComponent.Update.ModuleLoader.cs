@@ -38,6 +38,10 @@ public sealed class ModuleLoader : IDisposable
             try
             {
                 var alc = new AssemblyLoadContext($"module-{rec.ModuleId}-{rec.Version}", isCollectible: true);
+                // Private dependencies that the host does not have are loaded from the module folder.
+                alc.Resolving += (ctx, name) => File.Exists(Path.Combine(dir, name.Name + ".dll"))
+                    ? ctx.LoadFromAssemblyPath(Path.Combine(dir, name.Name + ".dll"))
+                    : null;
                 // The context is recorded before loading, so StopAllAsync unloads it even when
                 // loading or starting throws.
                 _contexts.Add(alc);
@@ -103,10 +107,11 @@ public sealed class ModuleLoader : IDisposable
 
         string baseDir = Path.Combine(_registry.ModulesRoot, moduleId);
         if (!Directory.Exists(baseDir)) return null;
-        // Without a valid current.txt, this takes the subfolder whose full path sorts last as a
-        // string.
+        // Without a valid current.txt, this takes the subfolder with the highest version name;
+        // names that are no version sort below, by full path as a string.
         return Directory.GetDirectories(baseDir)
-            .OrderByDescending(d => d)
+            .OrderByDescending(d => Version.TryParse(Path.GetFileName(d), out var v) ? v : null)
+            .ThenByDescending(d => d)
             .FirstOrDefault();
     }
 

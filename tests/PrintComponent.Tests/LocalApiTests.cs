@@ -279,4 +279,15 @@ public sealed class LocalApiTests : IClassFixture<LocalApiTests.Server>
         var (_, empty, _) = await Call("GET", "/api/requests");
         Assert.Equal(0, empty.GetProperty("requests").GetArrayLength());
     }
+
+    [Fact]
+    public void MalformedConfigIsKeptBesideTheRecreatedDefaults()
+    {
+        using var dir = new TempDir();
+        var broken = "{\"Token\":\"kept-token\",\"Channels\":[";
+        File.WriteAllText(dir.Sub("api-config.json"), broken);
+        var store = new PrintComponent.Services.ApiConfigStore(dir.Sub("api-config.json"));
+        Assert.NotEqual("kept-token", store.Snapshot.Token);
+        Assert.Equal(broken, File.ReadAllText(dir.Sub("api-config.json.bad")));
+    }
 }

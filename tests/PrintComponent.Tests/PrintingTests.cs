@@ -82,6 +82,17 @@ public sealed class PrintingTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task TextLongerThanAPageRunsOnToFurtherPages()
+    {
+        var tag = Random.Shared.Next(10_000_000, 100_000_000).ToString();
+        var lines = string.Join("\n", Enumerable.Range(1, 200));
+        await PrintedPdfAsync(() => _optimizer.EnqueuePrint(new PrintTaskRequestDto
+        {
+            TaskType = "网页API", TaskName = "text", PrinterName = Printer, DocumentName = $"long-{tag}", Content = $"{lines}\nEND {tag}"
+        }), "pdftotext", $"END {tag}");
+    }
+
+    [Fact]
     public async Task QueuedTaskCancelsReprintMakesANewTaskAndAKeyIsPrintedOnce()
     {
         var tag = Guid.NewGuid().ToString("n")[..8];

@@ -446,9 +446,11 @@ public sealed class ApiConfigStore
                     return m;
                 }
             }
-            catch
+            catch (JsonException)
             {
-                /* recreate */
+                // Recreated with defaults, but the malformed file is kept beside it first, so its
+                // channels, templates, sites and token are not lost. Read errors propagate instead.
+                File.Copy(_path, _path + ".bad", true);
             }
         }
 

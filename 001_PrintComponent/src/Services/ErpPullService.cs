@@ -668,7 +668,8 @@ public sealed class ErpPullService : IDisposable
                     CustomerAddress = ReadString(infoEl, "customer_address"),
                     ProductName = ReadString(infoEl, "product_name"),
                     Ts = infoEl.TryGetProperty("ts", out var tsEl) && tsEl.ValueKind == JsonValueKind.Number
-                        ? tsEl.GetInt64()
+                         && tsEl.TryGetInt64(out var ts)
+                        ? ts
                         : null,
                     Extra = ReadExtraStrings(infoEl),
                 };
@@ -677,7 +678,7 @@ public sealed class ErpPullService : IDisposable
             message = "有任务";
             return true;
         }
-        catch (JsonException ex)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             message = "JSON 解析失败: " + ex.Message;
             return false;

@@ -1975,7 +1975,7 @@ public sealed class LocalPrintApiServer : IDisposable
             res.Headers["Vary"] = "Origin";
         }
         res.Headers["Access-Control-Allow-Headers"] = "Content-Type, X-Print-Token, Idempotency-Key";
-        res.Headers["Access-Control-Allow-Methods"] = "GET, POST, PUT, OPTIONS";
+        res.Headers["Access-Control-Allow-Methods"] = "GET, POST, PUT, PATCH, DELETE, OPTIONS";
         // Access-Control-Allow-Private-Network is sent only when the browser asks for it, for
         // public pages that call this loopback service.
         if (string.Equals(req.Headers["Access-Control-Request-Private-Network"], "true",
